@@ -98,6 +98,7 @@ namespace ThermoAddon
             // A fresh list, so sockets closed by Stop are never closed a second time on the next
             // Stop.
             clients = new List<Socket>();
+            closing = false;
 
             if (listener != null && listener.IsAlive)
             {
@@ -283,6 +284,10 @@ namespace ThermoAddon
                             // Reset before the snapshot, so a change signalled during the build
                             // wakes the next round instead of being lost.
                             Program.dataChangeHappened.Reset();
+                            // A new buffer for each frame, so a send still pending (the handshake
+                            // echo or the last frame) is not overwritten before it goes out.
+                            state.buffer = new byte[System.Runtime.InteropServices.Marshal.SizeOf(typeof(CommandHeader))
+                                + System.Runtime.InteropServices.Marshal.SizeOf(typeof(TransportInstrumentState))];
                             state.offset = 0;
                             StructureToByteArray(state.header).CopyTo(state.buffer, state.offset);
                             state.offset += System.Runtime.InteropServices.Marshal.SizeOf(typeof(CommandHeader));
@@ -462,8 +467,8 @@ namespace ThermoAddon
             {
                 Logger.Log("App communication exception: " + e.ToString());
                 // While closing, Stop is the one that shuts the sockets down, so this path does
-                // not shut them a second time.
-                if (handler != null && !closing)
+                // not shut them a second time, nor, after a restart, one that Stop has closed.
+                if (handler != null && !closing && handler.Connected)
                 {
                     handler.Shutdown(SocketShutdown.Both);
                     handler.Close();

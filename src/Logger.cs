@@ -105,9 +105,18 @@ namespace ThermoAddon
             }
         }
 
+        /// <summary>
+        /// Deletes the log files last written more than 30 days ago.
+        /// </summary>
         private static void DeleteLogs(Object sender, ElapsedEventArgs e)
         {
-
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(GetLogFilePath()), "*.log"))
+            {
+                if (File.GetLastWriteTime(file) < DateTime.Now.AddDays(-30))
+                {
+                    File.Delete(file);
+                }
+            }
         }
     }
 }

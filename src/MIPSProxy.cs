@@ -92,6 +92,7 @@ namespace ThermoAddon
         public void StartInBackground()
         {
             clients = new List<Socket>();
+            closing = false;
             if (worker != null && worker.IsAlive)
                 worker.Abort();
             ThreadStart workerThreadStart = new ThreadStart(workerThread);
@@ -337,6 +338,7 @@ namespace ThermoAddon
                 connecting = true;
                 // Cleared before probing, so clients and Stop see no port while the search runs.
                 port = null;
+                connected = false;
                 try
                 {
                     port = GetFullComputerDevices();

@@ -44,6 +44,7 @@ namespace ThermoAddon
                 Logger.StartLogging();
 
                 bool connectionCheck = false;
+                bool debugMode = false;
                 foreach (string arg in args)
                 {
                     // With connection_check, the process only tests that the instrument API
@@ -51,6 +52,11 @@ namespace ThermoAddon
                     if (arg.Contains("connection_check"))
                     {
                         connectionCheck = true;
+                    }
+                    // With debug, API simulates an instrument instead of loading the real API.
+                    if (arg.Contains("debug"))
+                    {
+                        debugMode = true;
                     }
                 }
 
@@ -60,6 +66,7 @@ namespace ThermoAddon
                 // report it right away.
                 proxy.StartInBackground();
                 api = new API();
+                api.debugMode = debugMode;
 
                 if (!api.Connect(connectionCheck))
                 {
@@ -77,6 +84,10 @@ namespace ThermoAddon
 
                 server = new AddonServer();
                 server.StartListeningInBackground();
+
+                var restartTimer = new System.Timers.Timer(TimeSpan.FromDays(1).TotalMilliseconds) { AutoReset = true };
+                restartTimer.Elapsed += Restart;
+                restartTimer.Start();
 
                 try
                 {
