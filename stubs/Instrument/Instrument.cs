@@ -130,11 +130,7 @@ namespace Instrument
                     Console.Error.WriteLine("Stand-in instrument: unknown feed line: " + string.Join(" ", words));
                 }
             }
-            catch (FormatException e)
-            {
-                Console.Error.WriteLine("Stand-in instrument: bad feed line: " + string.Join(" ", words) + ": " + e.Message);
-            }
-            catch (ArgumentException e)
+            catch (Exception e) when (e is FormatException || e is ArgumentException)
             {
                 Console.Error.WriteLine("Stand-in instrument: bad feed line: " + string.Join(" ", words) + ": " + e.Message);
             }
