@@ -51,7 +51,7 @@ namespace ThermoAddon
             }
             catch (Exception e)
             {
-                Console.WriteLine("client stop [0]", e.ToString());
+                Console.WriteLine("client stop {0}", e.ToString());
             }
 
             // Gives the listener thread and the accept callback time to run before the client
@@ -71,7 +71,7 @@ namespace ThermoAddon
                     }
                     catch (Exception e)
                     {
-                        Console.WriteLine("client stop [0]", e.ToString());
+                        Console.WriteLine("client stop {0}", e.ToString());
                     }
                 }
             }
@@ -83,7 +83,7 @@ namespace ThermoAddon
             }
             catch (Exception e)
             {
-                Console.WriteLine("server stop [0]", e.ToString());
+                Console.WriteLine("server stop {0}", e.ToString());
             }
         }
 
@@ -373,8 +373,14 @@ namespace ThermoAddon
                         case CommandType.CommandSetAgilentCalibration:
                         case CommandType.CommandGetAgilentCalibrarion:
                             // These commands get a header-only reply with an error status and Len
-                            // 0, and their payload is never read. That leaves any payload bytes in
-                            // the stream to be read as the next command header.
+                            // 0, once their payload has been read and dropped, so that it is not
+                            // read as the next command header.
+                            if (state.offset < state.header.Len)
+                            {
+                                handler.BeginReceive(state.buffer, state.offset, state.header.Len - state.offset, 0,
+                                    new AsyncCallback(ReadCallback), state);
+                                return;
+                            }
                             state.header.Len = 0;
                             state.header.StatusCode = ErrorCode.ErrorUnsupportedCommand;
                             state.offset = 0;
@@ -495,10 +501,13 @@ namespace ThermoAddon
                 int bytesSent = handler.EndSend(ar);
 
                 state.offset -= bytesSent;
-                // A partial send returns without sending the remaining bytes, and no new receive
-                // is posted.
+                // After a partial send, the remaining bytes are moved to the front of the buffer
+                // and sent, and the next receive waits until they are all out.
                 if (state.offset != 0)
                 {
+                    Buffer.BlockCopy(state.buffer, bytesSent, state.buffer, 0, state.offset);
+                    handler.BeginSend(state.buffer, 0, state.offset, 0,
+                        new AsyncCallback(SendCallback), state);
                     return;
                 }
 

@@ -53,19 +53,24 @@ namespace ThermoAddon
             catch (Exception e)
             {
 
-                Console.WriteLine("client stop [0]", e.ToString());
+                Console.WriteLine("client stop {0}", e.ToString());
             }
 
-            foreach (Socket client in clients)
+            // proxyThread adds to clients under this lock, so the list cannot change while it is
+            // being walked here.
+            lock (clients)
             {
-                try
+                foreach (Socket client in clients)
                 {
-                    client.Shutdown(SocketShutdown.Both);
-                    client.Close();
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine("client stop [0]", e.ToString());
+                    try
+                    {
+                        client.Shutdown(SocketShutdown.Both);
+                        client.Close();
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("client stop {0}", e.ToString());
+                    }
                 }
             }
 
@@ -76,7 +81,7 @@ namespace ThermoAddon
             }
             catch(Exception e)
             {
-                Console.WriteLine("proxyListener stop [0]", e.ToString());
+                Console.WriteLine("proxyListener stop {0}", e.ToString());
             }
         }
 
@@ -133,6 +138,11 @@ namespace ThermoAddon
                     // Every client gets its own thread running a blocking line-by-line command
                     // loop.
                     Socket handler = proxyListener.Accept();
+                    // Kept in clients, so Stop closes it.
+                    lock (clients)
+                    {
+                        clients.Add(handler);
+                    }
                     Thread t = new Thread(AcceptCallback);
                     t.Start(handler);
                 } while (!closing);
@@ -245,31 +255,48 @@ namespace ThermoAddon
                         message += "\r\n";
                     }
 
-                    // syncLock makes each serial write and its reply one exchange, so proxied
-                    // commands, trigger commands and worker mode changes never interleave.
-                    lock (syncLock)
+                    // A port that is missing or lost fails here. The failure is logged and the
+                    // client still gets its answer, as it does when the controller does not reply.
+                    try
                     {
-                        port.Write(message.ToCharArray(), 0, message.Length);
-
-                        int counter = 0;
-                        string readstr = "";
-                        while (true)
+                        // syncLock makes each serial write and its reply one exchange, so proxied
+                        // commands, trigger commands and worker mode changes never interleave.
+                        lock (syncLock)
                         {
-                            counter++;
-                            if (port.BytesToRead > 0)
+                            port.Write(message.ToCharArray(), 0, message.Length);
+
+                            int counter = 0;
+                            string readstr = "";
+                            while (true)
                             {
-                                readstr += port.ReadExisting();
+                                counter++;
+                                if (port.BytesToRead > 0)
+                                {
+                                    readstr += port.ReadExisting();
+                                }
+                                // Waits for a reply line or about 10,000 polls (at least 10 s with
+                                // the 1 ms sleeps). The reply is thrown away.
+                                if (counter > 10000 || readstr.Contains("\n"))
+                                {
+                                    break;
+                                }
+                                Thread.Sleep(1);
                             }
-                            // Waits for a reply line or about 10,000 polls (at least 10 s with the
-                            // 1 ms sleeps). The reply is thrown away.
-                            if (counter > 10000 || readstr.Contains("\n"))
-                            {
-                                break;
-                            }
-                            Thread.Sleep(1);
                         }
                     }
-                    handler?.Send(Encoding.UTF8.GetBytes(rsp), rsp.Length, SocketFlags.None);
+                    catch (Exception e)
+                    {
+                        Logger.Log("Write to power supply exception: " + e.ToString() + mes);
+                    }
+                    try
+                    {
+                        handler?.Send(Encoding.UTF8.GetBytes(rsp), rsp.Length, SocketFlags.None);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Log("AcceptCallback exception: " + e.ToString() + mes);
+                        break;
+                    }
                 }
                 else
                 {
@@ -315,7 +342,8 @@ namespace ThermoAddon
 
             try
             {
-                if (handler == null)
+                // A socket that Stop has closed is not shut down a second time.
+                if (handler == null || !handler.Connected)
                 {
                     return;
                 }
@@ -564,6 +592,7 @@ namespace ThermoAddon
             serialPort.Handshake = Handshake.RequestToSend;
 
             serialPort.WriteTimeout = 500;
+            serialPort.ReadTimeout = 500;
 
                 try
                 {

@@ -100,8 +100,11 @@ namespace ThermoAddon.Tests
         public void ParameterCommandIsUnsupported()
         {
             NetworkStream stream = Handshake(Inbound);
-            stream.Write(Ints(16, GetParameter, 0, 7), 0, 16);
+            stream.Write(Ints(16, GetParameter, 0, 7, 5, 6, 7, 8), 0, 32);
             Assert.Equal(Ints(0, GetParameter, 1, 7), Read(stream, 16));
+            // The payload is dropped, so the next command is read from its own header.
+            byte[] reply;
+            Assert.Equal(new[] { 16, GetAutoMode, 0, 0 }, Command(stream, GetAutoMode, new byte[0], out reply));
         }
 
         [Fact]
@@ -125,6 +128,7 @@ namespace ThermoAddon.Tests
         {
             Instrument.Program.Main();
             NetworkStream outbound = Handshake(Outbound);
+            NetworkStream proxyClient = ProgramFixture.Connect(9999).GetStream();
             typeof(Program).GetMethod("Restart", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, null });
             // The outbound stream that Restart closed wakes up on a change and must end quietly.
             ProgramFixture.Feed("state StandBy Ready");
@@ -132,6 +136,8 @@ namespace ThermoAddon.Tests
             Handshake(Inbound);
             ProgramFixture.WaitForController();
             Assert.Equal(new[] { "PROXY\r\n" }, ProgramFixture.Proxy("EXDGAS"));
+            // Stop closed the port 9999 client too.
+            Assert.Equal(0, proxyClient.Read(new byte[16], 0, 16));
         }
     }
 }

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 namespace ThermoAddon.Tests
@@ -35,6 +38,24 @@ namespace ThermoAddon.Tests
             Assert.Equal(new[] { "FALSE\r\n", "TRUE\r\n" }, ProgramFixture.Proxy("TRIGGERSWITCH,FALSE", "TRIGGERSWITCH,TRUE"));
             WaitForReceived("TDCBSTP", from);
             WaitForReceived("TDCBPRO,1,2,R", from);
+        }
+
+        [Fact]
+        public void TriggerSwitchAnswersWhenControllerIsLost()
+        {
+            ProgramFixture.WaitForController();
+            int from = ProgramFixture.ControllerLog().Length;
+            // Ends the stand-in controller's socat. Its loop starts a new one, which the proxy finds
+            // once a failed command makes it probe again.
+            Process.Start("pkill", "-f link=/dev/ttyUSB0").WaitForExit();
+            Assert.Equal(new[] { "TRUE\r\n" }, ProgramFixture.Proxy("TRIGGERSWITCH,TRUE"));
+            using (TcpClient client = ProgramFixture.Connect(9999))
+            {
+                client.GetStream().Write(Encoding.ASCII.GetBytes("GVER\r\n"), 0, 6);
+                Assert.Equal(0, client.GetStream().Read(new byte[16], 0, 16));
+            }
+            WaitForReceived("GVER", from);
+            ProgramFixture.WaitForController();
         }
 
         [Fact]
