@@ -162,9 +162,7 @@ namespace ThermoAddon
         /// </summary>
         private void AcceptCallback(Object param)
         {
-            var th = Thread.CurrentThread;
-
-            var mes = string.Format("   Thread ID: {0}",th.ManagedThreadId);
+            var threadInfo = string.Format("   Thread ID: {0}",Thread.CurrentThread.ManagedThreadId);
             Socket handler = (Socket)param;
             string rsp = "";
             while (true)
@@ -198,7 +196,7 @@ namespace ThermoAddon
                 }
                 catch (Exception e)
                 {
-                    Logger.Log("MIPS receive loop exception: " + e.ToString() + mes);
+                    Logger.Log("MIPS receive loop exception: " + e.ToString() + threadInfo);
                     break;
                 }
 
@@ -230,7 +228,7 @@ namespace ThermoAddon
                     }
                     catch(Exception e)
                     {
-                        Logger.Log("AcceptCallback exception: " + e.ToString() + mes);
+                        Logger.Log("AcceptCallback exception: " + e.ToString() + threadInfo);
                         break;
                     }
                     continue;
@@ -286,7 +284,7 @@ namespace ThermoAddon
                     }
                     catch (Exception e)
                     {
-                        Logger.Log("Write to power supply exception: " + e.ToString() + mes);
+                        Logger.Log("Write to power supply exception: " + e.ToString() + threadInfo);
                     }
                     try
                     {
@@ -294,7 +292,7 @@ namespace ThermoAddon
                     }
                     catch (Exception e)
                     {
-                        Logger.Log("AcceptCallback exception: " + e.ToString() + mes);
+                        Logger.Log("AcceptCallback exception: " + e.ToString() + threadInfo);
                         break;
                     }
                 }
@@ -318,7 +316,7 @@ namespace ThermoAddon
                             }
                             catch (Exception e)
                             {
-                                Logger.Log("Write to power supply exception: " + e.ToString() + mes);
+                                Logger.Log("Write to power supply exception: " + e.ToString() + threadInfo);
                                 break;
                             }
                         }
@@ -369,7 +367,7 @@ namespace ThermoAddon
                 connected = false;
                 try
                 {
-                    port = GetFullComputerDevices();
+                    port = FindControllerPort();
                     if (port == null)
                     {
                         connecting = false;
@@ -481,12 +479,12 @@ namespace ThermoAddon
             }
           
              
-            int to=0;
+            int attempts=0;
             try
             {
                 while (true)
                 {
-                    to++;
+                    attempts++;
                     // ReadLine blocks until a newline arrives, using the port's ReadTimeout. A
                     // timeout is caught below and gives "".
                     response = port.ReadLine();
@@ -507,7 +505,7 @@ namespace ThermoAddon
                         }
                     }
 
-                    if (to > 250 || response.Contains("\n"))
+                    if (attempts > 250 || response.Contains("\n"))
                     {
                         break;
                     }
@@ -522,22 +520,22 @@ namespace ThermoAddon
                 {
                     for (int i = 0; i < 2; i++)
                     {
-                        string readstr = "GERR\r\n";
+                        string command = "GERR\r\n";
                         if (i == 0)
                         {
                             Logger.Log("<< Negative Acknowledge " + linkStr);
                         }
                         if (i == 1)
                         {
-                            readstr = "NOP\r\n";
+                            command = "NOP\r\n";
                             Logger.Log("<< RESET "+ linkStr);
                         }
                         
-                        port?.Write(readstr.ToCharArray(), 0, readstr.Length);
+                        port?.Write(command.ToCharArray(), 0, command.Length);
 
                         int counter = 0;
 
-                        string _response = "";
+                        string commandResponse = "";
                         while (true)
                         {
                             counter++;
@@ -545,18 +543,18 @@ namespace ThermoAddon
                             {
                                 try
                                 {
-                                    _response += port?.ReadExisting();
+                                    commandResponse += port?.ReadExisting();
                                 }
                                 catch (Exception e)
                                 {
-                                    Logger.Log("Write to power supply " + readstr + " " + e.ToString() + linkStr);
+                                    Logger.Log("Write to power supply " + command + " " + e.ToString() + linkStr);
                                     needToRetry = true;
                                     break;
                                 }
                             }
-                            if (counter > 250 || _response.Contains("\n"))
+                            if (counter > 250 || commandResponse.Contains("\n"))
                             {
-                                Logger.Log("<< End reading " + readstr + " response: " + _response + " " + linkStr);
+                                Logger.Log("<< End reading " + command + " response: " + commandResponse + " " + linkStr);
                                 break;
                             }
                             Thread.Sleep(1);
@@ -581,7 +579,7 @@ namespace ThermoAddon
         /// Probes each COM port with GVER and returns the first one, left open, whose reply holds
         /// "Version". The version number is parsed only to check it and is then discarded.
         /// </summary>
-        public SerialPort GetFullComputerDevices()
+        public SerialPort FindControllerPort()
         {
             foreach (var portName in SerialPort.GetPortNames())
             {
