@@ -19,7 +19,7 @@ namespace ThermoAddon
     public class API
     {
         public bool debugMode = false;
-        private System.Threading.Thread db;
+        private System.Threading.Thread simulationThread;
         public IExactiveInstrumentAccess InstrumentInstance { get; set; }
         public static object LockObject = new object();
         public string error;
@@ -53,8 +53,8 @@ namespace ThermoAddon
         /// <summary>
         /// Simulated data every 400 ms: each pass picks Ms with a one-in-four chance and otherwise
         /// Ms2. It moves to StandBy/Ready or to Operate/Acquiring, each with a one-in-ten chance.
-        /// The spectrum always has 100 points at m/z 150 to 249, with intensity i*100*d for d from
-        /// 1 to 9, so the top point reaches 9900*d. spectrumID is never bumped here.
+        /// The spectrum always has 100 points at m/z 150 to 249, with intensity i*100*scale for
+        /// scale from 1 to 9, so the top point reaches 9900*scale. spectrumID is never bumped here.
         /// </summary>
         private void debugThread()
         {
@@ -63,30 +63,30 @@ namespace ThermoAddon
             while (true)
             {
                 System.Threading.Thread.Sleep(400);
-                int d = rnd.Next(1, 10);
-                int t = rnd.Next(1, 5);
-                string st = "Ms2";
-                int sti = 2;
-                if (t == 3)
+                int scale = rnd.Next(1, 10);
+                int scanRoll = rnd.Next(1, 5);
+                string newScanType = "Ms2";
+                int newScanTypeInt = 2;
+                if (scanRoll == 3)
                 {
-                    st = "Ms";
-                    sti = 1;
+                    newScanType = "Ms";
+                    newScanTypeInt = 1;
                 }
-                int st2 = rnd.Next(0,10);
-                if (st2 == 5)
+                int stateRoll = rnd.Next(0,10);
+                if (stateRoll == 5)
                 {
                     systemMode = SystemMode.StandBy;
                     systemState = InstrumentState.Ready;
                     Program.dataChangeHappened.Set();
                 }
-                if (st2 == 7)
+                if (stateRoll == 7)
                 {
                     systemMode = SystemMode.Operate;
                     systemState = InstrumentState.Acquiring;
                     Program.dataChangeHappened.Set();
                 }
-                scanType = st;
-                scanTypeInt = sti;
+                scanType = newScanType;
+                scanTypeInt = newScanTypeInt;
                 SpectraData spe = new SpectraData();
                 spe.count = 100;
                 spe.mz = new double[spe.count];
@@ -94,7 +94,7 @@ namespace ThermoAddon
                 for (int i = 0; i < 100; i++)
                 {
                     spe.mz[i] = 150 + i;
-                    spe.intensity[i] = i * 100 * d;
+                    spe.intensity[i] = i * 100 * scale;
 
                 }
                 lock (LockObject)
@@ -111,19 +111,18 @@ namespace ThermoAddon
                 // In debug mode there is a fixed five-second delay before the simulation thread
                 // starts, and no registry or API access takes place.
                 System.Threading.Thread.Sleep(5000);
-                System.Threading.ThreadStart childref = new System.Threading.ThreadStart(debugThread);
-                db = new System.Threading.Thread(childref);
-                db.Start();
+                simulationThread = new System.Threading.Thread(debugThread);
+                simulationThread.Start();
                 return true;
             }
             object obj = null;
             string assemblyLocation = "";
             string className = "";
-            string inst = "Thermo Exactive";
+            string instrumentName = "Thermo Exactive";
             // Both registry views are read, 64-bit first and then 32-bit, so when the key exists
             // in both views the 32-bit values win because they are read last.
-            string regLocat = @"SOFTWARE\Finnigan\Xcalibur\Devices\" + inst;
-            using (RegistryKey registryTypeKey =  RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64).OpenSubKey(regLocat))
+            string registryPath = @"SOFTWARE\Finnigan\Xcalibur\Devices\" + instrumentName;
+            using (RegistryKey registryTypeKey =  RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64).OpenSubKey(registryPath))
             {
                 
                 if (registryTypeKey != null)
@@ -132,7 +131,7 @@ namespace ThermoAddon
                     className = (string)registryTypeKey.GetValue("ApiClassName_Clr2_32_V1");
                 }
             }
-            using (RegistryKey registryTypeKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(regLocat))
+            using (RegistryKey registryTypeKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(registryPath))
             {
 
                 if (registryTypeKey != null)
@@ -255,7 +254,7 @@ namespace ThermoAddon
             // subscribed, so there is nothing to unsubscribe.
             if (debugMode)
             {
-                db.Abort();
+                simulationThread.Abort();
                 return;
             }
             // Unsubscribe the state change event to allow garbage collection of this Instrument API object instance.

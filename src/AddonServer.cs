@@ -292,22 +292,22 @@ namespace ThermoAddon
                             StructureToByteArray(state.header).CopyTo(state.buffer, state.offset);
                             state.offset += System.Runtime.InteropServices.Marshal.SizeOf(typeof(CommandHeader));
                             
-                            TransportInstrumentState state1 = new TransportInstrumentState();
-                            state1.ScanType = ScanType.Unknown;
+                            TransportInstrumentState instrumentState = new TransportInstrumentState();
+                            instrumentState.ScanType = ScanType.Unknown;
                             // Any scanType string other than "Ms" or "Ms2" is sent as Unknown.
                             if (Program.api.scanType == "Ms")
                             {
-                                state1.ScanType = ScanType.MS1;
+                                instrumentState.ScanType = ScanType.MS1;
                             }
                             else if (Program.api.scanType == "Ms2")
                             {
-                                state1.ScanType = ScanType.MS2;
+                                instrumentState.ScanType = ScanType.MS2;
                             }
                             
-                            state1.SystemMode = (int)Program.api.systemMode;
-                            state1.InstrumentState = (int)Program.api.systemState;
+                            instrumentState.SystemMode = (int)Program.api.systemMode;
+                            instrumentState.InstrumentState = (int)Program.api.systemState;
                             
-                            StructureToByteArray(state1).CopyTo(state.buffer, state.offset);
+                            StructureToByteArray(instrumentState).CopyTo(state.buffer, state.offset);
                             state.offset += System.Runtime.InteropServices.Marshal.SizeOf(typeof(TransportInstrumentState));
 
                             handler.BeginSend(state.buffer, 0, state.offset, 0,

@@ -34,11 +34,11 @@ namespace ThermoAddon
 
             // System.Timers.Timer raises Elapsed on a thread-pool thread, so Update runs off the
             // UI thread.
-            System.Timers.Timer aTimer = new System.Timers.Timer(TimeSpan.FromSeconds(1).TotalMilliseconds);
-            aTimer.AutoReset = true;
+            System.Timers.Timer updateTimer = new System.Timers.Timer(TimeSpan.FromSeconds(1).TotalMilliseconds);
+            updateTimer.AutoReset = true;
             // Hook up the Elapsed event for the timer. 
-            aTimer.Elapsed += Update;
-            aTimer.Start();
+            updateTimer.Elapsed += Update;
+            updateTimer.Start();
         }
 
 

@@ -18,9 +18,9 @@ namespace ThermoAddon
         public static void StartLogging()
         {
 
-            var applicationData = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             var orangeProgramLogsDir = Path.Combine(
-                applicationData, "ZENROREX", "ExDControl");
+                userProfile, "ZENROREX", "ExDControl");
 
             Directory.CreateDirectory(orangeProgramLogsDir);
 
@@ -65,9 +65,9 @@ namespace ThermoAddon
             // One file per local day, named by month-day-year without leading zeros, e.g.
             // 3-7-2024.log; the path must match the folders made in StartLogging.
             var today = DateTime.Now.ToString("M-d-yyyy");
-            string logPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
-            return Path.Combine(new string[] { logPath, "ZENROREX", "ExDControl", "logs", "thermo", today + ".log" });
+            return Path.Combine(new string[] { userProfile, "ZENROREX", "ExDControl", "logs", "thermo", today + ".log" });
         }
 
         private static void WriteToLog(String logMessage)
