@@ -104,8 +104,7 @@ namespace ThermoAddon
             {
                 listener.Abort();
             }
-            ThreadStart worker = new ThreadStart(startListening);
-            listener = new Thread(worker);
+            listener = new Thread(startListening);
             listener.Start();
         }
 

@@ -100,8 +100,7 @@ namespace ThermoAddon
             closing = false;
             if (worker != null && worker.IsAlive)
                 worker.Abort();
-            ThreadStart workerThreadStart = new ThreadStart(workerThread);
-            worker = new Thread(workerThreadStart);
+            worker = new Thread(workerThread);
             worker.Start();
             // Gives the worker a head start on probing the ports before clients are accepted.
             Thread.Sleep(500);
@@ -110,8 +109,7 @@ namespace ThermoAddon
             {
                 proxy.Abort();
             }
-            ThreadStart proxyThreadStart = new ThreadStart(proxyThread);
-            proxy = new Thread(proxyThreadStart);
+            proxy = new Thread(proxyThread);
             proxy.Start();
         }
         static bool IsSocketConnected(Socket s)
