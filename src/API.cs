@@ -66,11 +66,11 @@ namespace ThermoAddon
                 int scale = rnd.Next(1, 10);
                 int scanRoll = rnd.Next(1, 5);
                 string newScanType = "Ms2";
-                int newScanTypeInt = 2;
+                int newScanTypeInt = Convert.ToInt32(ScanType.MS2);
                 if (scanRoll == 3)
                 {
                     newScanType = "Ms";
-                    newScanTypeInt = 1;
+                    newScanTypeInt = Convert.ToInt32(ScanType.MS1);
                 }
                 int stateRoll = rnd.Next(0,10);
                 if (stateRoll == 5)
@@ -91,7 +91,7 @@ namespace ThermoAddon
                 spe.count = 100;
                 spe.mz = new double[spe.count];
                 spe.intensity = new double[spe.count];
-                for (int i = 0; i < 100; i++)
+                for (int i = 0; i < spe.count; i++)
                 {
                     spe.mz[i] = 150 + i;
                     spe.intensity[i] = i * 100 * scale;

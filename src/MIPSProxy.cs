@@ -406,9 +406,9 @@ namespace ThermoAddon
                             {
                                 string readstr = "";
                                 string message = "ADCBPRO,";
-                                if (Program.api.scanTypeInt == 1)
+                                if (Program.api.scanTypeInt == (int)ScanType.MS1)
                                     message += "1";
-                                else if (Program.api.scanTypeInt == 2)
+                                else if (Program.api.scanTypeInt == (int)ScanType.MS2)
                                     message += "2";
                                 else
                                     continue;
